@@ -1,4 +1,5 @@
 namespace AionMeter;
+public record SessionSuggestion(string Title,string Detail,string Page,ActivityData? Activity=null);
 public static class SessionAdvisor
 {
  public static List<SessionSuggestion> Recommend(CharacterData character, int minutes, string focus, DateTimeOffset now, IEnumerable<ScheduledEvent> events)

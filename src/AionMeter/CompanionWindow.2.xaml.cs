@@ -140,7 +140,7 @@ public partial class CompanionWindow : Window
                     }
     }
 
-    private async Task<(double? Fps, PingWindow Ping)> SamplePerformance(CancellationToken token)
+    private async Task<(double? Fps, PingWindow Ping)> MeasureSession(CancellationToken token)
     {
         List<double> frames = [];
         var ping = new PingComparison();

@@ -1,3 +1,6 @@
+using System.IO;
+using System.Text.Json;
+
 namespace AionMeter;
 
 // ---------------------------------------------------------
@@ -10,6 +13,17 @@ namespace AionMeter;
 // ---------------------------------------------------------
 public static class ProgressionGuide
 {
+    // path 为空时读取程序旁的 data/progression.json；读不到或 JSON 无效时返回空数据
+    public static GuideData Load(string? path)
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<GuideData>(File.ReadAllText(path ?? Path.Combine(AppContext.BaseDirectory, "data", "progression.json")),
+                new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase }) ?? new GuideData();
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { return new GuideData(); }
+    }
+
     public static (GuideMilestone? Current, GuideMilestone? Next) Pick(
         IEnumerable<GuideMilestone> milestones, double? gearScore)
     {
