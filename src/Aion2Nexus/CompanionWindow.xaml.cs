@@ -8,6 +8,54 @@ using System.Windows;
 using System.Windows.Controls;
 namespace AionMeter;
 public partial class CompanionWindow:System.Windows.Window{
+#region Overview
+private void LauncherHome()
+{
+    LauncherOverview();
+    var panel=Card("Session","Game and capture state, updated every second.");
+    homeStatus=Text("",14,"#70D9F2");panel.Children.Add(homeStatus);
+    homeSession=Text("",12,"#91ACC8");panel.Children.Add(homeSession);
+    var actions=new WrapPanel();panel.Children.Add(actions);
+    ActionButton(actions,"What should I do now?",()=>Navigate("What should I do now?"));ActionButton(actions,"Progress",()=>Navigate("Progress"));ActionButton(actions,"Open DPS overlay",OpenMeter);
+    RefreshHomeStatus();
+}
+
+private void RefreshHomeStatus()
+{
+    homeGameStarted=gameRunning?homeGameStarted??DateTimeOffset.UtcNow:null;
+    if(homeStatus==null)return;
+    homeStatus.Text=$"{(gameRunning?"AION 2 is running":"AION 2 is not running")} · Capture · {meter.CaptureStatus}";
+    homeSession.Text=homeGameStarted is {} start?$"Game seen running for {Span(DateTimeOffset.UtcNow-start)}":"The session timer starts when AION 2 is detected.";
+}
+
+private static string Span(TimeSpan time)=>$"{(int)time.TotalHours}h {time:mm}m {time:ss}s";
+#endregion
+
+#region Boss & events
+private void ScheduledBosses()
+{
+    var list=Card("Boss & event schedule",$"Estimated times in your local time, from {GameCatalog.ScheduleVersion} ({GameCatalog.ScheduleSource}). Not a live spawn feed; confirm in-game.");
+    var alerts=Toggle(list,"Alert me 5 minutes before each boss or event",store.BossAlerts);
+    alerts.Click+=(_,_)=>{store.BossAlerts=alerts.IsChecked==true;Persist($"Boss alerts {(store.BossAlerts?"enabled":"disabled")}.");};
+    foreach(var entry in GameCatalog.Events)
+    {
+        list.Children.Add(Text(entry.Name,16,"#70D9F2"));
+        list.Children.Add(Text(entry.Location==""?entry.Rule:$"{entry.Rule} · {entry.Location}",12,"#91ACC8"));
+        var countdown=Text("",13,"#DBE8F5");list.Children.Add(countdown);scheduledLabels.Add((entry,countdown));
+    }
+    UpdateScheduleLabels(DateTimeOffset.UtcNow);
+}
+
+private void UpdateScheduleLabels(DateTimeOffset now)
+{
+    foreach(var (entry,label) in scheduledLabels){var at=GameCatalog.Next(entry,now);label.Text=$"Next: {at.ToLocalTime():ddd dd MMM HH:mm} · in {Span(at-now)}";}
+    if(!store.BossAlerts)return;
+    var due=GameCatalog.Events.Where(e=>e.Name is not ("Daily reset" or "Weekly reset")).Select(e=>(e,at:GameCatalog.Next(e,now))).Where(x=>x.at-now<=TimeSpan.FromMinutes(5)&&alertedEvents.TryAdd($"{x.e.Name}@{x.at:O}",x.at)).ToList();
+    if(due.Count==0)return;
+    Feedback.Text="Starting soon: "+string.Join(" · ",due.Select(x=>$"{x.e.Name} at {x.at.ToLocalTime():HH:mm}"));System.Media.SystemSounds.Asterisk.Play();
+}
+#endregion
+
 #region Planner
 private void ShowPlanner(StackPanel result,ComboBox budget,ComboBox goal)
 {
@@ -26,9 +74,46 @@ private void TrackChecklistItem(ActivityData activity,CheckBox check)
 {
     check.Click+=(_,_)=>{activity.Done=check.IsChecked==true;Persist($"Checklist saved for {Character.Name}.");};
 }
+
+private void SmartProgress()
+{
+    EnsureChecklist();
+    var list=Card("Daily & weekly checklist","Tick what you finished in-game; completion is not detected. Each item reopens at the next daily or weekly reset, shown in your local time.");
+    foreach(var activity in Character.Activities)TrackChecklistItem(activity,Toggle(list,$"{activity.Name} · about {activity.Minutes} min · {activity.Goal}{(activity.MinLevel>0?$" · level {activity.MinLevel}+":"")} · reopens {activity.ResetAt?.ToLocalTime():ddd HH:mm}",activity.Done));
+    var plan=Card("Plan my session","Unfinished items that fit your time and level, best value per minute first.");
+    var budget=Choice(plan,"Time available",new[]{"15 minutes","30 minutes","45 minutes","60 minutes","90 minutes"},Character.SessionMinutes+" minutes");
+    var goal=Choice(plan,"Focus",new[]{"All","Gear","Kina","PvP"},Character.SessionFocus);
+    var result=new StackPanel();plan.Children.Add(result);
+    ShowPlanner(result,budget,goal);
+}
+
+private void EnsureChecklist()
+{
+    if(Character.SmartChecklistInitialized)return;
+    var now=DateTimeOffset.UtcNow;
+    DateTimeOffset Reset(string name)=>GameCatalog.Next(GameCatalog.Events.First(e=>e.Name==name),now);
+    var (daily,weekly)=(Reset("Daily reset"),Reset("Weekly reset"));
+    foreach(var (name,days,minutes,value,goal,level) in new[]{("Daily quests",1,20,4.0,"Kina",0),("Daily dungeon entries",1,30,8.0,"Gear",0),("Daily Kina farming route",1,30,6.0,"Kina",0),("Weekly shop and ticket purchases",7,10,3.0,"Kina",0),("Weekly Abyss / PvP objectives",7,45,10.0,"PvP",45),("Weekly raid",7,60,15.0,"Gear",45)})
+        Character.Activities.Add(new ActivityData{Name=name,RepeatDays=days,ResetAt=days==1?daily:weekly,Minutes=minutes,Value=value,Goal=goal,MinLevel=level});
+    Character.SmartChecklistInitialized=true;Save();
+}
 #endregion
 
 #region Builds
+private void SkillLibrary()
+{
+    var classes=new[]{"Gladiator","Templar","Ranger","Assassin","Sorcerer","Spiritmaster","Cleric","Chanter","Brawler"};
+    var pick=Card("Class & mode","Preselected from your detected class. Choose any class to browse its presets, builds and skills.");
+    var chosen=Choice(pick,"Class",classes);chosen.SelectedIndex=Array.IndexOf(classes,GameCatalog.ClassName(actorFocus??Character.Class));
+    var mode=Choice(pick,"Mode",new[]{"PvE","PvP"});
+    var query=Field(pick,"Search skills and presets");
+    var chips=new StackPanel{Orientation=Orientation.Horizontal};var filters=new StackPanel();filters.Children.Add(chips);
+    var chipFilters=new[]{"All","Active","Passive"}.Select(f=>(f,new Button{Content=f,Padding=new Thickness(14,6,14,6),Margin=new Thickness(0,0,8,10),Background=FindResource(f=="All"?"AccentButtonBrush":"InputBrush") as System.Windows.Media.Brush})).ToList();
+    foreach(var (_,chip) in chipFilters)chips.Children.Add(chip);
+    StackPanel Body(string title){var panel=new StackPanel();Card(title).Children.Add(panel);return panel;}
+    var endgameBody=Body("Endgame presets");var buildBody=Body("Community builds");var body=Body("Skills");
+    ShowClassBrowser(body,buildBody,endgameBody,chosen,mode,query,filters,chips,chipFilters,"All");
+}
 private void ShowClassBrowser(StackPanel body,StackPanel buildBody,StackPanel endgameBody,ComboBox chosen,ComboBox mode,TextBox query,StackPanel filters,StackPanel chips,IEnumerable<(string Filter,Button Chip)> chipFilters,string skillFilter)
 {
     void Draw()

@@ -15,6 +15,11 @@ public partial class CompanionWindow : Window
 {
     private sealed partial class bx
     {
+        public StackPanel review;
+        public List<CombatFight> captures;
+        public ComboBox picker;
+        public CompanionWindow up;
+
         internal void Render() {
                     review.Children.Clear();
                     CombatFight fight = captures[Math.Max(0, picker.SelectedIndex)];

@@ -60,6 +60,11 @@ public partial class CompanionWindow : Window
         InlineSources(text, G(value, "source").ValueKind == JsonValueKind.String ? [GS(G(value, "source"))] : GA(G(value, "source")).Select(GS));
         panel.Children.Add(text);
     }
+    void GuideNote(Panel panel, string? note)
+    {
+        if (note is not null) panel.Children.Add(Text(note, 12, "#91ACC8"));
+    }
+    void GuideRequirement(Panel panel, JsonElement value) => GuideNote(panel, value, "requirement");
     WrapPanel GuideUnlocks(GuideMilestone milestone)
     {
         var panel = new WrapPanel { Margin = new Thickness(0, 4, 0, 8) };
@@ -164,6 +169,35 @@ public partial class CompanionWindow : Window
         if (stack.Children.Count > 0) stack.Children.RemoveAt(0);
         border.Child = null;
         border.Child = new Expander { Header = title, FontSize = 16, Foreground = B("#E6EFF9"), Content = stack, IsExpanded = false };
+    }
+    void GuideCombatPower()
+    {
+        var cp = guide.CombatPower;
+        var bench = G(cp, "benchmarks");
+        var card = Card(GuideUi.Cp);
+        GuideNote(card, cp);
+        card.Children.Add(Text(GuideUi.Bench + " · " + GS(G(bench, "note")), 12, "#FFD188"));
+        card.Children.Add(Text($"{GuideUi.Top10} {GS(G(bench, "top10"))} {GuideUi.Points}", 13));
+        card.Children.Add(Text($"{GuideUi.Under1000}: {GS(G(bench, "under1000"))}", 13));
+        card.Children.Add(Text($"{GuideUi.Over2000}: {GS(G(bench, "over2000"))}", 13));
+        card.Children.Add(Text($"{GuideUi.CpPerPoint}: {GS(G(bench, "cpPerPoint"))}", 13));
+        foreach (var median in GA(G(bench, "classMedians")))
+            card.Children.Add(Text($"{GS(G(median, "class"))} · {GuideUi.Median}{GS(G(median, "value"))}", 13));
+        card.Children.Add(Text(GuideUi.Priority + string.Join(" → ", GA(G(cp, "priority")).Select(GS)), 14));
+        card.Children.Add(Text(GuideUi.Excluded + ": " + string.Join(", ", GA(G(cp, "excluded")).Select(GS)), 13, "#91ACC8"));
+        card.Children.Add(Text(GuideUi.CheckGains, 16));
+        GuideNote(card, G(cp, "checkGains"));
+    }
+    void GuideDaevanion()
+    {
+        var card = Card(GuideUi.Daevanion);
+        GuideNote(card, guide.Daevanion);
+        foreach (var board in GA(G(guide.Daevanion, "boards")))
+        {
+            var level = G(board, "level").GetInt32();
+            var state = Character.Level is not { } current ? GuideUi.UnknownLevel : current >= level ? GuideUi.Unlocked : GuideUi.Locked;
+            card.Children.Add(Text($"{GS(G(board, "name"))} · {GuideUi.Level} {level} · {state}", 13));
+        }
     }
     void GuideSourceList()
     {

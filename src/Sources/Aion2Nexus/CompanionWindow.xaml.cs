@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 namespace AionMeter
 {
-public partial class CompanionWindow : Window, System.Windows.Markup.IComponentConnector
+public partial class CompanionWindow : Window
 {
     private CombatFight pendingFight;
 
@@ -63,28 +63,6 @@ public partial class CompanionWindow : Window, System.Windows.Markup.IComponentC
     private NexusRelease offeredUpdate;
 
     private bool updateBusy;
-
-    internal System.Windows.Controls.TextBox ShellSearch;
-
-    internal System.Windows.Controls.ComboBox Profiles;
-
-    internal System.Windows.Controls.Button UpdateButton;
-
-    internal System.Windows.Controls.Button LaunchGameButton;
-
-    internal System.Windows.Controls.StackPanel Navigation;
-
-    internal System.Windows.Controls.TextBlock PageTitle;
-
-    internal System.Windows.Controls.TextBlock PageSubtitle;
-
-    internal System.Windows.Controls.ScrollViewer PageScroll;
-
-    internal System.Windows.Controls.StackPanel PageContent;
-
-    internal System.Windows.Controls.TextBlock ConnectionLabel;
-
-    internal System.Windows.Controls.TextBlock Feedback;
 
     [System.Runtime.InteropServices.DllImport("dwmapi.dll")]
     private static extern int DwmSetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
@@ -156,7 +134,7 @@ public partial class CompanionWindow : Window, System.Windows.Markup.IComponentC
             var latest = Character.CombatHistory.OrderByDescending(f => f.At).FirstOrDefault();
             if (latest != null)
             {
-                actorFocus = latest.Actor;
+                actorFocus = latest.Class;
             }
             this.Navigate("Skills & builds");
         });
@@ -184,33 +162,9 @@ public partial class CompanionWindow : Window, System.Windows.Markup.IComponentC
         System.Windows.Controls.StackPanel review = new System.Windows.Controls.StackPanel();
         page.Children.Add(review);
 
-        void Render() {
-            review.Children.Clear();
-            if (picker.SelectedIndex < 0 || picker.SelectedIndex >= captures.Count)
-            {
-                return;
-            }
-            var fight = captures[picker.SelectedIndex];
-            var summary = this.Card("Review", "The first section to read is the most relevant: hits on boss, otherwise damage shown by Nexus, otherwise every recorded hit.");
-            CombatAnalysis.Appraisal? focus = CombatAnalysis.Appraise(fight, "focus");
-            var appraisal = focus == null ? null : Character.CombatAppraisals.GetValueOrDefault(focus.Id);
-            if (focus != null)
-            {
-                summary.Children.Add(Text((focus.Iteration == 1 ? "First" : "Latest") + " attempt on this boss: " + Describe(focus)));
-                if (appraisal?.BestAttemptId == focus.Id)
-                {
-                    summary.Children.Add(Text("Saved with Nexus as your best attempt so far."));
-                }
-            }
-            if (fight.DamageSource == "unknown")
-            {
-                summary.Children.Add(Text("Not saved: no damage, no hits and no reliable source"));
-                return;
-            }
-        }
-
-        picker.SelectionChanged += (_, _) => Render();
-        Render();
+        var coach = new bx { review = review, captures = captures, picker = picker, up = this };
+        picker.SelectionChanged += coach.OnPickerChanged;
+        coach.Render();
     }
 
     private void WhatNow()
@@ -222,32 +176,16 @@ public partial class CompanionWindow : Window, System.Windows.Markup.IComponentC
         var recommendations = new System.Windows.Controls.StackPanel();
         page.Children.Add(recommendations);
 
-        void Render() {
-            recommendations.Children.Clear();
-            int minutes = int.Parse(budget.SelectedItem.ToString()!.Split(' ')[0]);
-            var plan = Recommendations.Build(
-                DateTimeOffset.UtcNow, TimeSpan.FromMinutes(minutes), this.Character.Level, this.Character.Class, Character.Checklist,
-                Character.KinaUsageCompletedUtc, Character.GearUsageCompletedUtc, Character.Energy, Character.FarmingHistory, this.Character.Companions, focus.SelectedItem.ToString()!.ToLowerInvariant(), Character.ScheduledEvents);
-            string expectedKina = Character.FarmingHistory.Count == 0 ? "You have not logged farming-session results yet; add your own before judging a route profitable." : "Average confirmed net: " + Recommendations.AverageNet(Character.FarmingHistory).ToString("N0") + " Kina per logged " + (Character.FarmingHistory.Min(s => s.Confirmed?.Kina) == null ? "run." : "run; confirm what costs and non-Kina rewards were included.");
-            recommendations.Children.Add(Text(expectedKina + "\nThe current event list is metadata only and is not scanned as a live server feed."));
-            foreach (var card in plan)
-            {
-                this.Card(card.Nickname, (card.DueUtc == null ? "" : "Suggested start: " + card.DueUtc.Value.ToLocalTime().ToString("dd MMM HH:mm") + " — local time." + Environment.NewLine) + card.Why + (card.RequiredMinutes == null ? "" : "\n" + card.RequiredMinutes.Value.ToString("N0") + " minutes estimated.\nConfirm current availability in-game."));
-            }
-        }
-
-        budget.SelectionChanged += (_, _) => Render();
-        focus.SelectionChanged += (_, _) => Render();
-        Render();
+        var planner = new SessionPlanner { recommendations = recommendations, budget = budget, focus = focus, Owner = this };
+        budget.SelectionChanged += planner.OnBudgetChanged;
+        focus.SelectionChanged += planner.OnFocusChanged;
+        planner.Refresh();
         this.ActionButton(page, "Refresh recommendations", delegate
         {
-            Render();
+            planner.RefreshNow();
             this.Persist("Recommendations refreshed.");
         });
-        this.ActionButton(page, "Open daily / weekly checklist", delegate
-        {
-            this.Navigate("Overview");
-        });
+        this.ActionButton(page, "Open daily / weekly checklist", planner.OpenProgress);
         var energy = this.Card("Optional personal estimates", "Only add these if useful. Energy and Kina cannot be inferred from combat damage; unconfigured values stay unknown. Event schedules are cached estimates, not a live server feed.");
         var energyPanel = new System.Windows.Controls.StackPanel();
         energy.Children.Add(new System.Windows.Controls.Expander
@@ -262,21 +200,15 @@ public partial class CompanionWindow : Window, System.Windows.Markup.IComponentC
         var cap = this.Field(energyPanel, "Energy cap", energyData.Configured ? energyData.Cap.ToString(System.Globalization.CultureInfo.InvariantCulture) : "");
         var regen = this.Field(energyPanel, "Energy gained per tick", energyData.Configured ? energyData.Regen.ToString(System.Globalization.CultureInfo.InvariantCulture) : "");
         var interval = this.Field(energyPanel, "Minutes between ticks", energyData.Configured ? energyData.IntervalMinutes.ToString(System.Globalization.CultureInfo.InvariantCulture) : "");
+        planner.amount = amount; planner.cap = cap; planner.regen = regen; planner.interval = interval;
         this.ActionButton(energyPanel, "Save energy estimate", delegate
         {
-            Character.Energy = new EnergyData
-            {
-                Amount = Number(amount, "Energy"),
-                Cap = Number(cap, "Energy cap", 1, 1000000),
-                Regen = Number(regen, "Energy per tick", 0, 1000000),
-                IntervalMinutes = Number(interval, "Tick interval", 1, 10080),
-                UpdatedUtc = DateTimeOffset.UtcNow
-            };
+            planner.SaveEnergy();
             this.Persist("Energy estimate saved.");
         });
         this.ActionButton(energyPanel, "Clear energy estimate", delegate
         {
-            Character.Energy = new EnergyData();
+            planner.ResetEnergy();
             this.Persist("Energy estimate cleared.");
         });
         System.Windows.Controls.StackPanel farmingPanel = new System.Windows.Controls.StackPanel();
@@ -286,23 +218,11 @@ public partial class CompanionWindow : Window, System.Windows.Markup.IComponentC
         var name = this.Field(farmingPanel, "Activity / route", "");
         var duration = this.Field(farmingPanel, "Session length (minutes)", "");
         var result = this.Field(farmingPanel, "Net Kina earned (after costs)", "");
+        planner.name = name; planner.duration = duration; planner.kina = result;
         this.ActionButton(farmingPanel, "Save farming result", delegate
         {
-            string activity = Required(name, "Activity");
-            Character.FarmingHistory.Add(new FarmingResult
-            {
-                At = DateTimeOffset.UtcNow,
-                Nickname = activity,
-                MinutesRequired = Number(duration, "Duration", 1, 1440),
-                Confirmed = new ConfirmedRewards { Kina = Number(result, "Kina", -1000000000, 1000000000) },
-                KinaIsNet = true
-            });
-            if (Character.FarmingHistory.Count > 50)
-            {
-                Character.FarmingHistory.RemoveAt(0);
-            }
+            planner.AddFarm();
             this.Persist("Saved confirmed net result.");
-            this.Navigate("What should I do now?");
         });
         energy.Children.Add(Text("Recommendations refresh when opened or requested. Start time and time estimates are suggestions; confirm requirements in-game.", 12, "#91ACC8"));
     }
@@ -393,6 +313,7 @@ public partial class CompanionWindow : Window, System.Windows.Markup.IComponentC
             Navigation.Children.Add(button);
         }
         SourceInitialized += (_, _) => ApplyShellEffects();
+        searchDebounce.Tick += (_, _) => { searchDebounce.Stop(); searchText = ShellSearch.Text.Trim(); Navigate("Guide"); };
         meter.Updated += OnSnapshot;
         meter.SettingsRequested += () =>
         {
@@ -424,6 +345,7 @@ public partial class CompanionWindow : Window, System.Windows.Markup.IComponentC
         Loaded += (_, _) =>
         {
             networkOverlay.SetEnabled(meter.CurrentSettings.ShowNetworkOverlay);
+            searchReady = true;
             Preview();
         };
     }

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace AionMeter;
@@ -19,6 +20,8 @@ public record GuideTip
     public string Text { get; init; } = "";
     public string Title { get; init; } = "";
     public string? Note { get; init; }
+    public int? Order { get; init; }
+    public JsonElement? Evidence { get; init; }
     public List<string> Source { get; init; } = [];
 }
 
