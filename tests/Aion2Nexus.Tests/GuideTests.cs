@@ -16,6 +16,7 @@ public class GuideTests
         Assert.NotEmpty(guide.Sources);
         Assert.All(guide.Sources, s => Assert.StartsWith("https://", s.Url));
         var steps = guide.GearScoreMilestones.First(m => m.Steps.Count > 6).Steps;
+        Assert.True(steps.Count >= 8, "the guide's self-check needs a milestone with a hidden step after one is done");
         Assert.Equal(Enumerable.Range(1, steps.Count), steps.Select(s => s.Order ?? 0));
         Assert.Contains(steps, s => s.Evidence is { } e && e.GetProperty("requirement").GetString() != "");
         Assert.NotEqual("", guide.DisplayHints.GetProperty("stepOrderNote").GetString());

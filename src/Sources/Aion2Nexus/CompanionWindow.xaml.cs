@@ -326,7 +326,7 @@ public partial class CompanionWindow : Window
             actorFocus = actor;
             Show();
             Activate();
-            Navigate("Combat Coach");
+            Navigate("Skills & builds");
         };
         Closing += (_, _) =>
         {
