@@ -331,7 +331,7 @@ public partial class CompanionWindow : Window
         {
             var converter = new KeyGestureConverter();
             gesture = converter.ConvertFromString(text.Trim()) as KeyGesture;
-            alt = converter.ConvertFromString(other) as KeyGesture;
+            alt = converter.IsValid(other) ? converter.ConvertFromString(other) as KeyGesture : null;
         }
         catch (Exception ex) when (ex is FormatException or NotSupportedException or ArgumentException)
         {

@@ -33,9 +33,9 @@ public sealed class NetworkPriority : IDisposable
     {
         await gate.WaitAsync().ConfigureAwait(false);
         try { if (Applied) return;
-        mayExist = true;
+        bool existed = mayExist; mayExist = true;
         var result = await execute($$"""$admin=([Security.Principal.WindowsPrincipal][Security.Principal.WindowsIdentity]::GetCurrent()).IsInRole([Security.Principal.WindowsBuiltInRole]::Administrator); if(-not $admin){throw 'Open Aion2Nexus.exe and accept the Windows administrator prompt to apply network QoS.'}; New-NetQosPolicy -Name '{{policy}}' -AppPathNameMatchCondition 'AION2.exe' -IPProtocolMatchCondition Both -NetworkProfile All -DSCPAction 34 -PolicyStore ActiveStore -ErrorAction Stop | Out-Null; $nexusCreated=$true; $p=Get-NetQosPolicy -Name '{{policy}}' -PolicyStore ActiveStore -ErrorAction Stop; if($p.DSCPAction -ne 34){throw 'QoS verification failed'}""").ConfigureAwait(false);
-        mayExist = result.Success || result.PolicyMayExist;
+        mayExist = existed || result.Success || result.PolicyMayExist;
         Applied = result.Success;
         Status = Applied ? "AION 2 QoS policy installed · router support required" : "Network QoS not applied: " + result.Message; }
         finally { gate.Release(); }

@@ -313,7 +313,7 @@ public partial class CompanionWindow : Window
         Character.GuideDone = [];
         try
         {
-            var milestone = guide.GearScoreMilestones.First(m => m.Steps.Count > 6);
+            var milestone = guide.GearScoreMilestones.First(m => m.Steps.Count > 7);
             var panel = new StackPanel();
             GuideSteps(panel, milestone);
             var checks = Descendants(panel).OfType<CheckBox>().ToList();

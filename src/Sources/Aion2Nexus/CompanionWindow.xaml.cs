@@ -285,6 +285,7 @@ public partial class CompanionWindow : Window
         InitializeSettingsAutosave();
         InitializeRemoteUpdates();
         networkOverlay = new NetworkOverlayWindow(meter);
+        string loadError = null;
         try
         {
             if (System.IO.File.Exists(@file))
@@ -294,7 +295,8 @@ public partial class CompanionWindow : Window
         }
         catch (Exception ex)
         {
-            Feedback.Text = "Could not load saved data: " + ex.Message;
+            System.IO.File.Copy(@file, @file + ".bak", true);
+            loadError = "Could not load saved data: " + ex.Message + " The unreadable file is kept as " + System.IO.Path.GetFileName(@file) + ".bak.";
         }
         if (!store.Characters.ContainsKey("local"))
         {
@@ -342,6 +344,7 @@ public partial class CompanionWindow : Window
         heartbeat.Start();
         RefreshProfiles();
         Navigate("Overview");
+        if (loadError != null) Feedback.Text = loadError;
         Loaded += (_, _) =>
         {
             networkOverlay.SetEnabled(meter.CurrentSettings.ShowNetworkOverlay);
