@@ -13,17 +13,17 @@ namespace AionMeter;
 
 public partial class CompanionWindow : Window
 {
-    private sealed partial class bx
+    private sealed class CaptureReview
     {
         public StackPanel review;
         public List<CombatFight> captures;
         public ComboBox picker;
-        public CompanionWindow up;
+        public CompanionWindow Owner;
 
         internal void Render() {
                     review.Children.Clear();
                     CombatFight fight = captures[Math.Max(0, picker.SelectedIndex)];
-                    CombatFight? best = CombatAnalysis.Best(fight, up.Character.CombatHistory);
+                    CombatFight? best = CombatAnalysis.Best(fight, Owner.Character.CombatHistory);
                     review.Children.Add(Text($"{fight.Dps:N0} DPS   ·   {fight.Damage:N0} damage   ·   {fight.Duration:0.0}s", 21, "#70D9F2"));
                     if (fight.Demo) review.Children.Add(Text("DEMO · simulated capture, excluded from live comparisons.", 12, "#F2C879"));
                     if (best is not null)
@@ -66,11 +66,11 @@ public partial class CompanionWindow : Window
 
                     review.Children.Add(table);
                     review.Children.Add(Text("Hits may include multi-hit skills. Share changes show damage distribution, not missed casts. Actual cooldown usage and exact rotation recommendations require activation data that the parser does not expose.", 12, "#91ACC8"));
-                    up.ActionButton(review, "Delete this saved capture", () =>
+                    Owner.ActionButton(review, "Delete this saved capture", () =>
                     {
-                        up.Character.CombatHistory.RemoveAll(f => f.Id == fight.Id && f.Demo == fight.Demo);
-                        if (up.pendingFight?.Id == fight.Id) { up.pendingFight = null; up.savedCoachDamage = 0; }
-                        up.Save(); up.Navigate("Combat Coach");
+                        Owner.Character.CombatHistory.RemoveAll(f => f.Id == fight.Id && f.Demo == fight.Demo);
+                        if (Owner.pendingFight?.Id == fight.Id) { Owner.pendingFight = null; Owner.savedCoachDamage = 0; }
+                        Owner.Save(); Owner.Navigate("Combat Coach");
                     });
                 }
         internal void OnPickerChanged(object sender, SelectionChangedEventArgs e)

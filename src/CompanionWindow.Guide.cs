@@ -21,7 +21,7 @@ namespace AionMeter;
 
 public partial class CompanionWindow : Window
 {
-    static string GS(JsonElement value) => value.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null ? "" : value.ToString();
+    static string JsonText(JsonElement value) => value.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null ? "" : value.ToString();
     Hyperlink GuideLink(string label, Action action, string? tooltip = null)
     {
         var link = new Hyperlink(new Run(label))
@@ -52,12 +52,12 @@ public partial class CompanionWindow : Window
     }
     void GuideSources(Panel panel, JsonElement value)
     {
-        GuideSources(panel, value.ValueKind == JsonValueKind.String ? [value.GetString()!] : GA(value).Select(GS));
+        GuideSources(panel, value.ValueKind == JsonValueKind.String ? [value.GetString()!] : JsonItems(value).Select(JsonText));
     }
     void GuideNote(Panel panel, JsonElement value, string key = "text")
     {
-        var text = Text(GS(G(value, key)), 14);
-        InlineSources(text, G(value, "source").ValueKind == JsonValueKind.String ? [GS(G(value, "source"))] : GA(G(value, "source")).Select(GS));
+        var text = Text(JsonText(JsonChild(value, key)), 14);
+        InlineSources(text, JsonChild(value, "source").ValueKind == JsonValueKind.String ? [JsonText(JsonChild(value, "source"))] : JsonItems(JsonChild(value, "source")).Select(JsonText));
         panel.Children.Add(text);
     }
     void GuideNote(Panel panel, string? note)
@@ -160,7 +160,7 @@ public partial class CompanionWindow : Window
             }
         }
         Refresh();
-        var hint = GS(G(guide.DisplayHints, "stepOrderNote"));
+        var hint = JsonText(JsonChild(guide.DisplayHints, "stepOrderNote"));
         if (hint != "") panel.Children.Add(Text(hint, 12, "#8199B2"));
     }
     void GuideFoldLast(string title)
@@ -173,30 +173,30 @@ public partial class CompanionWindow : Window
     void GuideCombatPower()
     {
         var cp = guide.CombatPower;
-        var bench = G(cp, "benchmarks");
+        var bench = JsonChild(cp, "benchmarks");
         var card = Card(GuideUi.Cp);
         GuideNote(card, cp);
-        card.Children.Add(Text(GuideUi.Bench + " · " + GS(G(bench, "note")), 12, "#FFD188"));
-        card.Children.Add(Text($"{GuideUi.Top10} {GS(G(bench, "top10"))} {GuideUi.Points}", 13));
-        card.Children.Add(Text($"{GuideUi.Under1000}: {GS(G(bench, "under1000"))}", 13));
-        card.Children.Add(Text($"{GuideUi.Over2000}: {GS(G(bench, "over2000"))}", 13));
-        card.Children.Add(Text($"{GuideUi.CpPerPoint}: {GS(G(bench, "cpPerPoint"))}", 13));
-        foreach (var median in GA(G(bench, "classMedians")))
-            card.Children.Add(Text($"{GS(G(median, "class"))} · {GuideUi.Median}{GS(G(median, "value"))}", 13));
-        card.Children.Add(Text(GuideUi.Priority + string.Join(" → ", GA(G(cp, "priority")).Select(GS)), 14));
-        card.Children.Add(Text(GuideUi.Excluded + ": " + string.Join(", ", GA(G(cp, "excluded")).Select(GS)), 13, "#91ACC8"));
+        card.Children.Add(Text(GuideUi.Bench + " · " + JsonText(JsonChild(bench, "note")), 12, "#FFD188"));
+        card.Children.Add(Text($"{GuideUi.Top10} {JsonText(JsonChild(bench, "top10"))} {GuideUi.Points}", 13));
+        card.Children.Add(Text($"{GuideUi.Under1000}: {JsonText(JsonChild(bench, "under1000"))}", 13));
+        card.Children.Add(Text($"{GuideUi.Over2000}: {JsonText(JsonChild(bench, "over2000"))}", 13));
+        card.Children.Add(Text($"{GuideUi.CpPerPoint}: {JsonText(JsonChild(bench, "cpPerPoint"))}", 13));
+        foreach (var median in JsonItems(JsonChild(bench, "classMedians")))
+            card.Children.Add(Text($"{JsonText(JsonChild(median, "class"))} · {GuideUi.Median}{JsonText(JsonChild(median, "value"))}", 13));
+        card.Children.Add(Text(GuideUi.Priority + string.Join(" → ", JsonItems(JsonChild(cp, "priority")).Select(JsonText)), 14));
+        card.Children.Add(Text(GuideUi.Excluded + ": " + string.Join(", ", JsonItems(JsonChild(cp, "excluded")).Select(JsonText)), 13, "#91ACC8"));
         card.Children.Add(Text(GuideUi.CheckGains, 16));
-        GuideNote(card, G(cp, "checkGains"));
+        GuideNote(card, JsonChild(cp, "checkGains"));
     }
     void GuideDaevanion()
     {
         var card = Card(GuideUi.Daevanion);
         GuideNote(card, guide.Daevanion);
-        foreach (var board in GA(G(guide.Daevanion, "boards")))
+        foreach (var board in JsonItems(JsonChild(guide.Daevanion, "boards")))
         {
-            var level = G(board, "level").GetInt32();
+            var level = JsonChild(board, "level").GetInt32();
             var state = Character.Level is not { } current ? GuideUi.UnknownLevel : current >= level ? GuideUi.Unlocked : GuideUi.Locked;
-            card.Children.Add(Text($"{GS(G(board, "name"))} · {GuideUi.Level} {level} · {state}", 13));
+            card.Children.Add(Text($"{JsonText(JsonChild(board, "name"))} · {GuideUi.Level} {level} · {state}", 13));
         }
     }
     void GuideSourceList()
@@ -295,11 +295,11 @@ public partial class CompanionWindow : Window
         GuideFoldLast("Daevanion");
         var sources = Card("Gear score sources");
         var grid = new DataGrid { IsReadOnly = true, AutoGenerateColumns = false, CanUserAddRows = false, MaxHeight = 320 };
-        grid.ItemsSource = GA(guide.GearScoreSources).Select(item => new { Name = GS(G(item, "name")), Value = GS(G(item, "value")), Sources = string.Join(", ", GA(G(item, "source")).Select(GS)) }).ToList();
+        grid.ItemsSource = JsonItems(guide.GearScoreSources).Select(item => new { Name = JsonText(JsonChild(item, "name")), Value = JsonText(JsonChild(item, "value")), Sources = string.Join(", ", JsonItems(JsonChild(item, "source")).Select(JsonText)) }).ToList();
         foreach (var column in new[] { ("Name", "Name", 130.0), ("Value", "Value", 290.0), ("Sources", "Sources", 90.0) })
             grid.Columns.Add(new DataGridTextColumn { Header = column.Item1, Binding = new System.Windows.Data.Binding(column.Item2), MinWidth = column.Item3, Width = new(1, DataGridLengthUnitType.Star) });
         sources.Children.Add(grid);
-        GuideSources(sources, GA(guide.GearScoreSources).SelectMany(item => GA(G(item, "source")).Select(GS)));
+        GuideSources(sources, JsonItems(guide.GearScoreSources).SelectMany(item => JsonItems(JsonChild(item, "source")).Select(JsonText)));
         GuideFoldLast("Gear score sources");
         var gaps = Card("Not documented");
         foreach (var gap in guide.Gaps) gaps.Children.Add(Text("• " + gap, 12, "#91ACC8"));

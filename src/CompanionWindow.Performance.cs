@@ -377,12 +377,12 @@ public partial class CompanionWindow : Window
         Autosave(show, "showKey", x => x.ToggleHotkey = CheckedHotkey(show.Text, reset.Text));
         Autosave(reset, "resetKey", x => x.ResetHotkey = CheckedHotkey(reset.Text, show.Text));
         // Toggles save immediately.
-        top.Click += (_, _) => AutoSaveSetting(x2 => x2.AlwaysOnTop = top.IsChecked == true);
-        mine.Click += (_, _) => AutoSaveSetting(x2 => x2.MyOnly = mine.IsChecked == true);
-        boss.Click += (_, _) => AutoSaveSetting(x2 => x2.BossOnly = boss.IsChecked == true);
+        top.Click += (_, _) => AutoSaveSetting(x => x.AlwaysOnTop = top.IsChecked == true);
+        mine.Click += (_, _) => AutoSaveSetting(x => x.MyOnly = mine.IsChecked == true);
+        boss.Click += (_, _) => AutoSaveSetting(x => x.BossOnly = boss.IsChecked == true);
         // Percent is shown as an integer; the setting stores 0-1.
-        opacity.ValueChanged += (_, _) => { opacityValue.Text = $"{opacity.Value:0}%"; QueueSettingsSave("opacity", () => AutoSaveSetting(x2 => x2.Opacity = opacity.Value / 100.0)); };
-        opacity.LostKeyboardFocus += (_, _) => AutoSaveSetting(x2 => x2.Opacity = opacity.Value / 100.0);
+        opacity.ValueChanged += (_, _) => { opacityValue.Text = $"{opacity.Value:0}%"; QueueSettingsSave("opacity", () => AutoSaveSetting(x => x.Opacity = opacity.Value / 100.0)); };
+        opacity.LostKeyboardFocus += (_, _) => AutoSaveSetting(x => x.Opacity = opacity.Value / 100.0);
     }
     private void CheckSettingsAutosave()
     {

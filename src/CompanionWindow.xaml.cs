@@ -162,7 +162,7 @@ public partial class CompanionWindow : Window
         System.Windows.Controls.StackPanel review = new System.Windows.Controls.StackPanel();
         page.Children.Add(review);
 
-        var coach = new bx { review = review, captures = captures, picker = picker, up = this };
+        var coach = new CaptureReview { review = review, captures = captures, picker = picker, Owner = this };
         picker.SelectionChanged += coach.OnPickerChanged;
         coach.Render();
     }

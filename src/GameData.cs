@@ -36,9 +36,9 @@ public static class GameCatalog
     {
         var local = now.ToOffset(TimeSpan.FromHours(9));
         var day = new DateTimeOffset(local.Year, local.Month, local.Day, 0, 0, 0, local.Offset);
-        for (var day_index = 0; day_index <= 7; day_index++)
+        for (var dayOffset = 0; dayOffset <= 7; dayOffset++)
         {
-            var date = day.AddDays(day_index);
+            var date = day.AddDays(dayOffset);
             if (entry.Days is not null && !entry.Days.Contains((int)date.DayOfWeek)) continue;
             for (var hour = entry.Hour; hour < 24; hour += entry.EveryHours > 0 ? entry.EveryHours : 24)
             {
