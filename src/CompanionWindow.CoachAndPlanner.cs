@@ -55,10 +55,8 @@ public partial class CompanionWindow : Window
                         double share = 100 * damage / fight.Damage;
                         string name = current.FirstOrDefault()?.Name ?? old[0].Name;
                         int hits = current.Sum(s => s.Hits);
-                        double currentDamage = damage;
-                        string currentShare = $"{share:0.0}%";
                         string change = best is null ? "—" : $"{share - 100 * old.Sum(s => s.Damage) / best.Damage:+0.0;-0.0;0.0} pp";
-                        return new { Skill = name, Hits = hits, Damage = currentDamage, Share = currentShare, ShareChange = change };
+                        return new { Skill = name, Hits = hits, Damage = damage, Share = $"{share:0.0}%", ShareChange = change };
                     }).OrderByDescending(s => s.Damage).ToList();
                     var table = new DataGrid { ItemsSource = rows, IsReadOnly = true, AutoGenerateColumns = false, CanUserAddRows = false, MinHeight = 160, MaxHeight = 300, HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch };
                     foreach ((string title, string property, double width) in new[] { ("Skill", "Skill", 2.5), ("Hits", "Hits", 0.6), ("Damage", "Damage", 1.1), ("Share", "Share", 0.8), ("Δ share", "ShareChange", 1) })

@@ -74,7 +74,7 @@ public sealed class DiscordPresence : IDisposable
         catch (SemaphoreFullException) { }
     }
     public void SetGameRunning(bool value) => gameRunning = value;
-    public void SetCharacterName(string value) => characterName = new string((value ?? "").Where(c => !char.IsControl(c)).ToArray()).Trim()[..Math.Min(80, new string((value ?? "").Where(c => !char.IsControl(c)).ToArray()).Trim().Length)];
+    public void SetCharacterName(string value) { var name = new string((value ?? "").Where(c => !char.IsControl(c)).ToArray()).Trim(); characterName = name[..Math.Min(80, name.Length)]; }
 
     private static async Task<Stream?> ConnectPipe(int index, CancellationToken token)
     {

@@ -11,7 +11,6 @@ public interface IGameProcess : IDisposable
 }
 sealed class GameProcess(Process process) : IGameProcess
 {
-    Process process = process;
     public int Id => process.Id;
     public bool HasExited => process.HasExited;
     public ProcessPriorityClass Priority { get => process.PriorityClass; set => process.PriorityClass = value; }
@@ -29,7 +28,7 @@ public sealed class GamePerformance : IDisposable
     public bool IsEffective { get; private set; }
     public string Status { get; private set; } = "Game performance is off";
     public GamePerformance(Func<IGameProcess[]>? finder = null) =>
-        find = finder ?? (() => [.. Process.GetProcessesByName("AION2").Select(p => (IGameProcess)new GameProcess(p))]);
+        find = finder ?? (() => [.. Process.GetProcessesByName("AION2").Select(p => new GameProcess(p))]);
     static bool Expected(Exception e) => e is Win32Exception or InvalidOperationException or UnauthorizedAccessException or NotSupportedException;
     public void SetEnabled(bool enabled)
     {

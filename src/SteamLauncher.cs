@@ -3,7 +3,7 @@ using System.Diagnostics;using System.IO;using Microsoft.Win32;using System.Text
 namespace AionMeter;
 public record SteamInstallation(string SteamRoot,string LibraryRoot,string InstallDirectory);
 public static class SteamLauncher{
- public const string AppId="3393110";public const string LaunchUri="steam://rungameid/3393110";
+ public const string AppId="3393110";public const string LaunchUri="steam://rungameid/"+AppId;
  public static string ReadValue(string text,string key){var match=Regex.Match(text,"\""+Regex.Escape(key)+"\"\\s*\"([^\"]*)\"",RegexOptions.IgnoreCase);return match.Success?match.Groups[1].Value.Replace(@"\\","\\"):null;}
  public static bool IsAionManifest(string text)=>ReadValue(text,"appid")==AppId&&Regex.IsMatch(ReadValue(text,"name")??"","^AION\\s*2$",RegexOptions.IgnoreCase);
  public static SteamInstallation Find(){if(!OperatingSystem.IsWindows())return null;var roots=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
