@@ -2,12 +2,8 @@ using System.Text.Json;
 
 namespace AionMeter;
 
-// ---------------------------------------------------------
-// 攻略静态数据的 C# 视图，对应 guide.json 的顶层结构。
-// ---------------------------------------------------------
-
-// 字段集为开放式：displayHints / gearScoreSources / combatPower / daevanion
-// 内部 key 不建对应强类型，这里只把它们当 JsonElement 持有。
+// The top level of data/progression.json. The open-ended sections (displayHints, gearScoreSources,
+// combatPower, daevanion) have no typed model and are kept as JsonElement.
 public record GuideData
 {
     public int SchemaVersion { get; init; }
@@ -18,14 +14,14 @@ public record GuideData
 
     public string Note { get; init; } = "";
 
-    // 列表即顺序，与 JSON 数组一一对应
+    // Lists keep the order of their JSON arrays.
     public List<GuideSource> Sources { get; init; } = [];
 
     public List<GuideMilestone> GearScoreMilestones { get; init; } = [];
 
     public List<GuideDispute> DisputedThresholds { get; init; } = [];
 
-    // ---- 开放式结构：保留原始 JsonElement ----
+    // Open-ended sections, kept as raw JSON.
 
     public JsonElement DisplayHints { get; init; }
 

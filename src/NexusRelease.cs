@@ -1,15 +1,7 @@
 namespace AionMeter;
 
-// ---------------------------------------------------------
-// 描述一版发行物的元信息。
-// 字段语义：
-//   version     —— 发行版本号
-//   url         —— 发行物下载直链
-//   sha256      —— 发行物摘要
-//   size        —— 字节数
-//   notes       —— 更新说明
-//   publishedUtc —— 发布时间
-// ---------------------------------------------------------
+// One published release: its version, direct download URL, SHA-256 digest, size in bytes,
+// release notes and publication time.
 public sealed record NexusRelease(
     string Version,
     string Url,

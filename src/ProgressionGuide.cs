@@ -3,17 +3,13 @@ using System.Text.Json;
 
 namespace AionMeter;
 
-// ---------------------------------------------------------
-// 攻略化封装的纯计算层：里程碑选点与过时判定。
-//   pick:    milestones 按 gs 去重（保留首次出现的一条），再按 gs 升序排序；
-//            current 取 gs <= score 的最后一条；
-//            next 取 gs > score 的第一条。
-//   isStale: 日期无法解析即视为过时；
-//            大于 30 天才判过时。
-// ---------------------------------------------------------
+// Pure guide logic: milestone selection and staleness.
+//   Pick:    milestones are deduplicated by gs (the first one stays) and sorted by gs;
+//            current is the last with gs <= score, next the first with gs > score.
+//   IsStale: an unparsable date is stale; otherwise stale after more than 30 days.
 public static class ProgressionGuide
 {
-    // path 为空时读取程序旁的 data/progression.json；读不到或 JSON 无效时返回空数据
+    // Without a path it reads data/progression.json beside the app; unreadable or invalid JSON gives empty data.
     public static GuideData Load(string? path)
     {
         try
@@ -30,7 +26,7 @@ public static class ProgressionGuide
         if (gearScore == null || double.IsInfinity(gearScore.Value) || double.IsNaN(gearScore.Value))
             return (null, null);
 
-        // 按 gs 去重后升序排列
+        // Deduplicate by gs, then sort ascending.
         var uniq = milestones.GroupBy(m => m.Gs).Select(g => g.First())
             .OrderBy(m => m.Gs).ToList();
         var current = uniq.LastOrDefault(m => m.Gs <= gearScore.Value);
