@@ -2,8 +2,10 @@ using System.Text.Json;
 
 namespace AionMeter;
 
+// ---------------------------------------------------------
 // The top level of data/progression.json. The open-ended sections (displayHints, gearScoreSources,
 // combatPower, daevanion) have no typed model and are kept as JsonElement.
+// ---------------------------------------------------------
 public record GuideData
 {
     public int SchemaVersion { get; init; }

@@ -3,10 +3,12 @@ using System.Text.Json;
 
 namespace AionMeter;
 
+// ---------------------------------------------------------
 // Pure guide logic: milestone selection and staleness.
 //   Pick:    milestones are deduplicated by gs (the first one stays) and sorted by gs;
 //            current is the last with gs <= score, next the first with gs > score.
 //   IsStale: an unparsable date is stale; otherwise stale after more than 30 days.
+// ---------------------------------------------------------
 public static class ProgressionGuide
 {
     // Without a path it reads data/progression.json beside the app; unreadable or invalid JSON gives empty data.
