@@ -1,5 +1,4 @@
 using System.IO;
-using System.Windows;
 namespace AionMeter;
 public partial class App
 {

@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 namespace AionMeter;
 public class CompanionData{public Dictionary<string,CharacterData> Characters{get;set;}=new();public bool BossAlerts{get;set;}public IntegrationOptions Integrations{get;set;}=new();}

@@ -1,13 +1,5 @@
-using System.Diagnostics;
-using System.Net.Http;
-
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
-using System.Text.Json;
-using System.Windows.Input;
-
-using System.Windows.Threading;
 
 namespace AionMeter;
 

@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

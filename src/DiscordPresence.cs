@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.IO;
 using System.IO.Pipes;
-using System.Text;
 using System.Text.Json;
 
 namespace AionMeter;

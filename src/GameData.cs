@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace AionMeter;
 public record SkillEntry(string Code, string Name, string Class, string Icon, bool Passive);

@@ -1,4 +1,3 @@
-using System.Text.Json;using System.IO;using System.Windows;using System.Windows.Controls;using System.Windows.Media;using System.Windows.Media.Imaging;
 namespace AionMeter;
 public static class GuideUi{
  public const string Done="Done";public const string StepsDone="steps done";public const string Of="of";public const string Show="Show";public const string More="more";public const string UnknownDate="Date not provided";

@@ -1,4 +1,4 @@
-using System.IO;using System.Text;using System.Text.Json;using Microsoft.Win32;using System.Windows;using System.Windows.Controls;using System.Windows.Media;using System.Windows.Media.Imaging;using System.Windows.Input;
+using System.IO;using System.Text.Json;using System.Windows;using System.Windows.Media;using System.Windows.Media.Imaging;using System.Windows.Input;
 namespace AionMeter;
 public partial class SettingsWindow:Window{
  public MainWindow.Settings Result{get;private set;}

@@ -1,4 +1,4 @@
-using System.Diagnostics;using System.IO;using Microsoft.Win32;using System.Text;using System.Text.RegularExpressions;
+using System.Diagnostics;using System.IO;using Microsoft.Win32;using System.Text.RegularExpressions;
 
 namespace AionMeter;
 public record SteamInstallation(string SteamRoot,string LibraryRoot,string InstallDirectory);
