@@ -324,12 +324,12 @@ public partial class CompanionWindow : Window
     }
     private static string CheckedHotkey(string text, string other)
     {
-        KeyGesture? gesture, alt;
+        KeyGesture? gesture, otherGesture;
         try
         {
             var converter = new KeyGestureConverter();
             gesture = converter.ConvertFromString(text.Trim()) as KeyGesture;
-            alt = converter.IsValid(other) ? converter.ConvertFromString(other) as KeyGesture : null;
+            otherGesture = converter.IsValid(other) ? converter.ConvertFromString(other) as KeyGesture : null;
         }
         catch (Exception ex) when (ex is FormatException or NotSupportedException or ArgumentException)
         {
@@ -338,7 +338,7 @@ public partial class CompanionWindow : Window
         if (gesture is null || gesture.Modifiers == ModifierKeys.None ||
             gesture.Modifiers.HasFlag(ModifierKeys.Windows))
             throw new FormatException("Use a hotkey with Ctrl, Alt or Shift.");
-        if (alt is not null && gesture.Key == alt.Key && gesture.Modifiers == alt.Modifiers)
+        if (otherGesture is not null && gesture.Key == otherGesture.Key && gesture.Modifiers == otherGesture.Modifiers)
             throw new FormatException("Show and reset hotkeys must be different.");
         return text.Trim();
     }

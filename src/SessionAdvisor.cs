@@ -18,8 +18,8 @@ public static class SessionAdvisor
   var availableSessionMinutes=soon.Count>0?Math.Min(minutes,Math.Max(0,(int)(soon[0].at-now).TotalMinutes-2)):minutes;
   foreach(var activity in fit)if(activity.Minutes<=availableSessionMinutes){availableSessionMinutes-=activity.Minutes;
    result.Add(new SessionSuggestion(activity.Name,$"About {activity.Minutes} minutes · {activity.Goal}.{(activity.ResetAt is {} r?$" Reset in {Math.Max(0,(r-now).TotalHours):0.0} hours.":"")} Completion and tickets must be checked in-game.","Progress",activity));}
-  var attempts=character.Farms.Where(f=>f.Minutes>=10&&f.Kina>0&&double.IsFinite(f.Kina)&&double.IsFinite(f.Minutes)).GroupBy(f=>f.Name).Select(g=>new{Name=g.Key,Rate=60.0*g.Sum(f=>f.Kina)/g.Sum(f=>f.Minutes),Sessions=g.Count()}).OrderByDescending(g=>g.Rate).FirstOrDefault();
-  if(availableSessionMinutes>=10&&(focus=="All"||focus=="Kina")&&attempts!=null)result.Add(new SessionSuggestion("Farm: "+attempts.Name,$"Best logged rate: {attempts.Rate:N0} Kina/hour across {attempts.Sessions} session(s). Up to {availableSessionMinutes} minutes fit before your next planned activity; access and future income are not guaranteed.","What should I do now?"));
+  var bestFarm=character.Farms.Where(f=>f.Minutes>=10&&f.Kina>0&&double.IsFinite(f.Kina)&&double.IsFinite(f.Minutes)).GroupBy(f=>f.Name).Select(g=>new{Name=g.Key,Rate=60.0*g.Sum(f=>f.Kina)/g.Sum(f=>f.Minutes),Sessions=g.Count()}).OrderByDescending(g=>g.Rate).FirstOrDefault();
+  if(availableSessionMinutes>=10&&(focus=="All"||focus=="Kina")&&bestFarm!=null)result.Add(new SessionSuggestion("Farm: "+bestFarm.Name,$"Best logged rate: {bestFarm.Rate:N0} Kina/hour across {bestFarm.Sessions} session(s). Up to {availableSessionMinutes} minutes fit before your next planned activity; access and future income are not guaranteed.","What should I do now?"));
   return result;
  }
 }
